@@ -19,10 +19,16 @@ namespace ObnoRix {
 		volatile bool cancelCurrent;
 		public string UserAgent = "DrarariaTV/1.0 (Windows)";
 
+		// Shared with Recorder: the Videos folder and the state files beside downloads.txt.
+		internal static readonly string Folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "Drararia TV");
+		internal static string StateFile(string name) {
+			return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObnoRix", name);
+		}
+
 		public Downloads() {
 			ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-			dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "Drararia TV");
-			state = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObnoRix", "downloads.txt");
+			dir = Folder;
+			state = StateFile("downloads.txt");
 			Load();
 			// A worker that died must not leave a row stuck "running" forever.
 			lock (lk) foreach (E e in items) if (e.Status == "running") e.Status = "pending";
@@ -30,16 +36,16 @@ namespace ObnoRix {
 		}
 
 		// Base64 keeps titles safe in the tab-separated state line.
-		static string B(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s ?? "")); }
-		static string U(string s) { return Encoding.UTF8.GetString(Convert.FromBase64String(s)); }
-		static string Safe(string s) {
+		internal static string B(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s ?? "")); }
+		internal static string U(string s) { return Encoding.UTF8.GetString(Convert.FromBase64String(s)); }
+		internal static string Safe(string s) {
 			StringBuilder sb = new StringBuilder();
 			foreach (char c in s ?? "") sb.Append(char.IsLetterOrDigit(c) || c == '-' || c == '_' || c == '.' ? c : '_');
 			string r = sb.ToString();
 			return r.Length > 80 ? r.Substring(0, 80) : r;
 		}
 
-		static string J(string s) {
+		internal static string J(string s) {
 			StringBuilder o = new StringBuilder("\"");
 			foreach (char c in s ?? "") {
 				if (c == '"' || c == '\\') o.Append('\\').Append(c);
@@ -72,11 +78,15 @@ namespace ObnoRix {
 						B(e.Status), B(e.File), e.Bytes.ToString(System.Globalization.CultureInfo.InvariantCulture),
 						e.Total.ToString(System.Globalization.CultureInfo.InvariantCulture),
 						e.T.ToString(System.Globalization.CultureInfo.InvariantCulture) })).Append('\n');
-				Directory.CreateDirectory(System.IO.Path.GetDirectoryName(state));
-				File.WriteAllText(state + ".tmp", sb.ToString());
-				if (File.Exists(state)) File.Delete(state);
-				File.Move(state + ".tmp", state);
+				WriteState(state, sb.ToString());
 			} catch { }
+		}
+
+		internal static void WriteState(string state, string text) {
+			Directory.CreateDirectory(System.IO.Path.GetDirectoryName(state));
+			File.WriteAllText(state + ".tmp", text);
+			if (File.Exists(state)) File.Delete(state);
+			File.Move(state + ".tmp", state);
 		}
 
 		public string Start(string id, string url, string ext, string title, string meta) {
@@ -163,7 +173,7 @@ namespace ObnoRix {
 			lock (lk) e.Status = "done";
 		}
 
-		static void TryDelete(string p) { try { if (File.Exists(p)) File.Delete(p); } catch { } }
+		internal static void TryDelete(string p) { try { if (File.Exists(p)) File.Delete(p); } catch { } }
 
 		public string List() {
 			StringBuilder sb = new StringBuilder("[");

@@ -212,6 +212,7 @@ namespace ObnoRix
         {
             IntPtr x = h;
             if (x == IntPtr.Zero) return;
+            Command("quit"); loop.Join(3000); // de event-loop moet eerst SHUTDOWN zien, anders blijft destroy op hem wachten
             h = IntPtr.Zero;
             try { mpv_terminate_destroy(x); } catch { }
         }
