@@ -33,7 +33,7 @@ namespace ObnoRix
                 catch (Exception) { Player = null; } // geen libmpv: Bridge leest null als "geen speler"
             };
             bridge = new Bridge(this);
-            web = new WebBrowser { Dock = DockStyle.Fill, ObjectForScripting = bridge, IsWebBrowserContextMenuEnabled = false };
+            web = new WebBrowser { Dock = DockStyle.Fill, ObjectForScripting = bridge };
             Controls.Add(video);
             Controls.Add(web);
             web.BringToFront();
