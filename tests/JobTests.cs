@@ -101,8 +101,10 @@ namespace ObnoRix.Tests
         }
 
         // The installer: a managed program served on 127.0.0.1, and its SHA-256.
-        static string Installer(string dir, out string sha)
+        static string Installer(out string dir, out string sha)
         {
+            dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
             string name = "setup-" + Guid.NewGuid().ToString("N") + ".exe";
             File.Copy(typeof(JobTests).Assembly.Location, Path.Combine(dir, name));
             using (var h = SHA256.Create()) sha = BitConverter.ToString(h.ComputeHash(File.ReadAllBytes(Path.Combine(dir, name)))).Replace("-", "").ToLowerInvariant();
@@ -112,9 +114,7 @@ namespace ObnoRix.Tests
         [Fact]
         public void UpdateStartsTheCheckedInstallerAndCloses()
         {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), sha;
-            Directory.CreateDirectory(dir);
-            string name = Installer(dir, out sha);
+            string dir, sha, name = Installer(out dir, out sha);
             using (var web = new Web(dir))
                 Shell.Run((f, b) =>
                 {
@@ -127,9 +127,7 @@ namespace ObnoRix.Tests
         [Fact]
         public void UpdateWithAWrongHashOrNoFileStaysRunning()
         {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), sha;
-            Directory.CreateDirectory(dir);
-            string name = Installer(dir, out sha);
+            string dir, sha, name = Installer(out dir, out sha);
             using (var web = new Web(dir))
                 Shell.Run((f, b) =>
                 {
