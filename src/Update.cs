@@ -43,7 +43,7 @@ namespace ObnoRix {
 					exit();
 				} catch (Exception ex) {
 					report("error", ex.Message);
-					try { if (file != null && File.Exists(file)) File.Delete(file); } catch { }
+					if (file != null) Downloads.TryDelete(file);
 				} finally {
 					busy = 0;
 				}
