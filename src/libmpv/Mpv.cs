@@ -34,7 +34,7 @@ namespace ObnoRix
         [DllImport(Lib)] static extern IntPtr mpv_error_string(int error);
 
         IntPtr h;
-        System.Threading.Thread loop;
+        Thread loop;
         readonly Action<string, string> emit;     // events naar de host (prepared/buffering/completed/error/subtitle)
         readonly object sync = new object();
         string url;
@@ -93,11 +93,11 @@ namespace ObnoRix
             mpv_observe_property(h, 4, U("pause"), FMT_FLAG);
             mpv_observe_property(h, 5, U("track-list"), FMT_NONE);
             mpv_observe_property(h, 6, U("sub-text"), FMT_STRING);
-            loop = new System.Threading.Thread(EventLoop) { IsBackground = true, Name = "mpv-events" };
+            loop = new Thread(EventLoop) { IsBackground = true, Name = "mpv-events" };
             loop.Start();
         }
 
-        static byte[] U(string s) { return System.Text.Encoding.UTF8.GetBytes(s + "\0"); }
+        static byte[] U(string s) { return Encoding.UTF8.GetBytes(s + "\0"); }
         void Opt(string n, string v) { mpv_set_option_string(h, U(n), U(v)); }
         void Set(string n, string v) { if (h != IntPtr.Zero) mpv_set_property_string(h, U(n), U(v)); }
 
@@ -115,7 +115,7 @@ namespace ObnoRix
             while (Marshal.ReadByte(p, n) != 0) n++;
             byte[] b = new byte[n];
             Marshal.Copy(p, b, 0, n);
-            return System.Text.Encoding.UTF8.GetString(b);
+            return Encoding.UTF8.GetString(b);
         }
 
         void Command(params string[] args)
