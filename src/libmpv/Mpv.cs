@@ -312,7 +312,7 @@ namespace ObnoRix
             int n; int.TryParse(Get("track-list/count"), out n);
             StringBuilder all = new StringBuilder("["), cur = new StringBuilder("[");
             var map = new List<KeyValuePair<string, string>>();
-            int ein = 0;
+            int index = 0;
             for (int i = 0; i < n; i++)
             {
                 string pre = "track-list/" + i + "/";
@@ -333,11 +333,11 @@ namespace ObnoRix
                 ex.Append("}");
                 string exs = Q(ex.ToString());
                 if (all.Length > 1) all.Append(',');
-                all.Append("{\"index\":" + ein + ",\"type\":\"" + key + "\",\"extra_info\":" + exs + "}");
+                all.Append("{\"index\":" + index + ",\"type\":\"" + key + "\",\"extra_info\":" + exs + "}");
                 bool selected = Get(pre + "selected") == "yes" || (key == "TEXT" && tid == chosenSid);
-                if (selected) { if (cur.Length > 1) cur.Append(','); cur.Append("{\"index\":" + ein + ",\"type\":\"" + key + "\",\"extra_info\":" + exs + "}"); }
+                if (selected) { if (cur.Length > 1) cur.Append(','); cur.Append("{\"index\":" + index + ",\"type\":\"" + key + "\",\"extra_info\":" + exs + "}"); }
                 map.Add(new KeyValuePair<string, string>(key, tid));
-                ein++;
+                index++;
             }
             all.Append(']'); cur.Append(']');
             lock (sync)
