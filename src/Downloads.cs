@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -20,9 +21,9 @@ namespace ObnoRix {
 		public string UserAgent = "DrarariaTV/1.0 (Windows)";
 
 		// Shared with Recorder: the Videos folder and the state files beside downloads.txt.
-		internal static readonly string Folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "Drararia TV");
+		internal static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "Drararia TV");
 		internal static string StateFile(string name) {
-			return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObnoRix", name);
+			return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObnoRix", name);
 		}
 
 		public Downloads() {
@@ -63,9 +64,9 @@ namespace ObnoRix {
 					if (f.Length < 10) continue;
 					items.Add(new E { Id = U(f[0]), Url = U(f[1]), Ext = U(f[2]), Title = U(f[3]), Meta = U(f[4]),
 						Status = U(f[5]), File = U(f[6]),
-						Bytes = long.Parse(f[7], System.Globalization.CultureInfo.InvariantCulture),
-						Total = long.Parse(f[8], System.Globalization.CultureInfo.InvariantCulture),
-						T = long.Parse(f[9], System.Globalization.CultureInfo.InvariantCulture) });
+						Bytes = long.Parse(f[7], CultureInfo.InvariantCulture),
+						Total = long.Parse(f[8], CultureInfo.InvariantCulture),
+						T = long.Parse(f[9], CultureInfo.InvariantCulture) });
 				}
 			} catch {}
 		}
@@ -75,15 +76,15 @@ namespace ObnoRix {
 				StringBuilder sb = new StringBuilder();
 				lock (lk) foreach (E e in items)
 					sb.Append(string.Join("\t", new[] { B(e.Id), B(e.Url), B(e.Ext), B(e.Title), B(e.Meta),
-						B(e.Status), B(e.File), e.Bytes.ToString(System.Globalization.CultureInfo.InvariantCulture),
-						e.Total.ToString(System.Globalization.CultureInfo.InvariantCulture),
-						e.T.ToString(System.Globalization.CultureInfo.InvariantCulture) })).Append('\n');
+						B(e.Status), B(e.File), e.Bytes.ToString(CultureInfo.InvariantCulture),
+						e.Total.ToString(CultureInfo.InvariantCulture),
+						e.T.ToString(CultureInfo.InvariantCulture) })).Append('\n');
 				WriteState(state, sb.ToString());
 			} catch { }
 		}
 
 		internal static void WriteState(string state, string text) {
-			Directory.CreateDirectory(System.IO.Path.GetDirectoryName(state));
+			Directory.CreateDirectory(Path.GetDirectoryName(state));
 			File.WriteAllText(state + ".tmp", text);
 			if (File.Exists(state)) File.Delete(state);
 			File.Move(state + ".tmp", state);
@@ -95,7 +96,7 @@ namespace ObnoRix {
 				if (items.Exists(x => x.Id == id)) return "1";
 				string e = ext != null && ext.Length >= 2 && ext.Length <= 5 && Safe(ext) == ext ? ext.ToLowerInvariant() : "mp4";
 				items.Add(new E { Id = id, Url = url, Ext = e, Title = title ?? id, Meta = meta ?? "{}",
-					File = System.IO.Path.Combine(dir, Safe(id) + "." + e),
+					File = Path.Combine(dir, Safe(id) + "." + e),
 					T = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
 			}
 			Save(); Kick();
@@ -187,10 +188,10 @@ namespace ObnoRix {
 					string meta = (e.Meta ?? "").TrimStart().StartsWith("{") ? e.Meta : "{}";
 					sb.Append("{\"id\":").Append(J(e.Id)).Append(",\"meta\":").Append(meta)
 						.Append(",\"status\":").Append(J(st))
-						.Append(",\"bytes\":").Append(e.Bytes.ToString(System.Globalization.CultureInfo.InvariantCulture))
-						.Append(",\"total\":").Append(e.Total.ToString(System.Globalization.CultureInfo.InvariantCulture))
+						.Append(",\"bytes\":").Append(e.Bytes.ToString(CultureInfo.InvariantCulture))
+						.Append(",\"total\":").Append(e.Total.ToString(CultureInfo.InvariantCulture))
 						.Append(",\"file\":").Append(J(st == "done" ? e.File : ""))
-						.Append(",\"t\":").Append(e.T.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append('}');
+						.Append(",\"t\":").Append(e.T.ToString(CultureInfo.InvariantCulture)).Append('}');
 				}
 			}
 			return sb.Append(']').ToString();
