@@ -21,9 +21,9 @@ namespace ObnoRix {
 		public string UserAgent = "DrarariaTV/1.0 (Windows)";
 
 		// Shared with Recorder: the Videos folder and the state files beside downloads.txt.
-		internal static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "Drararia TV");
+		internal static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), Program.AppName);
 		internal static string StateFile(string name) {
-			return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObnoRix", name);
+			return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Program.DataName, name);
 		}
 
 		public Downloads() {
